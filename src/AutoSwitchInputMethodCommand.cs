@@ -6,7 +6,6 @@ using System.Windows.Forms; // Required for InputLanguage
 using System.Timers;
 using Rhino;
 using Rhino.Commands;
-using Rhino.Geometry;
 using Timer = System.Timers.Timer;
 
 namespace srf
@@ -289,8 +288,8 @@ namespace srf
         private bool IsWindowPartOfViewport(IntPtr hWnd, string initialClassName)
         {
             // RhinoViewport通常是类名，或者包含"RhinoView"字样
-            if (initialClassName.Contains("RhinoView", StringComparison.OrdinalIgnoreCase) || 
-                initialClassName.Contains("RhinoViewport", StringComparison.OrdinalIgnoreCase) ||
+            if (initialClassName.IndexOf("RhinoView", StringComparison.OrdinalIgnoreCase) >= 0 || 
+                initialClassName.IndexOf("RhinoViewport", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 initialClassName.Equals("MDIClient", StringComparison.OrdinalIgnoreCase)) // MDI Client也应视为视口区域
                 return true;
 
@@ -305,10 +304,10 @@ namespace srf
 
                 // Ancestors also match any class containing "Viewport"; the focused window itself
                 // does not.
-                if (className.Contains("RhinoView", StringComparison.OrdinalIgnoreCase) || 
-                    className.Contains("RhinoViewport", StringComparison.OrdinalIgnoreCase) ||
+                if (className.IndexOf("RhinoView", StringComparison.OrdinalIgnoreCase) >= 0 || 
+                    className.IndexOf("RhinoViewport", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     className.Equals("MDIClient", StringComparison.OrdinalIgnoreCase) ||
-                    className.Contains("Viewport", StringComparison.OrdinalIgnoreCase))
+                    className.IndexOf("Viewport", StringComparison.OrdinalIgnoreCase) >= 0)
                     return true;
                 
                 currentHwnd = GetParent(currentHwnd);
