@@ -161,7 +161,7 @@ namespace srf
                 // return without switching again.
                 if (_lastRhinoForeground) // 如果上次Rhino在前台，这次变为无前台
                 {
-                    RhinoApp.WriteLine($"Rhino 失去焦点 (Handle 0) -> 切换到中文。");
+                    RhinoApp.WriteLine("Rhino 失去焦点 (Handle 0) -> 切换到中文。");
                     SwitchToInputLanguage(_chineseInputLanguage, "中文 (Rhino失焦)");
                     _lastRhinoForeground = false; // 更新Rhino状态
                     _lastFocusInInputArea = false; // 没有Rhino，自然不在输入区
@@ -192,18 +192,18 @@ namespace srf
                 if (currentFocusInInputArea) // Rhino在前台，并且焦点在输入区
                 {
                     SwitchToInputLanguage(_englishInputLanguage, "英文 (Rhino输入区)");
-                    RhinoApp.WriteLine($"Rhino 输入区 -> 切换到英文。");
+                    RhinoApp.WriteLine("Rhino 输入区 -> 切换到英文。");
                 }
                 else // 非Rhino在前台，或Rhino在前台但焦点不在输入区
                 {
                     SwitchToInputLanguage(_chineseInputLanguage, "中文 (Rhino非输入区/离开Rhino)");
                     if (currentRhinoForeground)
                     {
-                        RhinoApp.WriteLine($"Rhino 非输入区 -> 切换到中文。");
+                        RhinoApp.WriteLine("Rhino 非输入区 -> 切换到中文。");
                     }
                     else
                     {
-                        RhinoApp.WriteLine($"离开 Rhino -> 切换到中文。");
+                        RhinoApp.WriteLine("离开 Rhino -> 切换到中文。");
                     }
                 }
             }
@@ -221,7 +221,7 @@ namespace srf
                 IntPtr currentFgWindow = GetForegroundWindow();
                 if (currentFgWindow != IntPtr.Zero) {
                     SendMessage(currentFgWindow, WM_INPUTLANGCHANGEREQUEST, IntPtr.Zero, hklToActivate);
-                    RhinoApp.WriteLine($"向当前前台窗口发送切换中文消息。");
+                    RhinoApp.WriteLine("向当前前台窗口发送切换中文消息。");
                 }
                 // 备用：也进行全局激活
                 ActivateKeyboardLayout(hklToActivate, KLF_ACTIVATE | KLF_SETFORPROCESS);
